@@ -79,6 +79,28 @@ internal class PortalPasswordDialog : Form
     }
 }
 
+internal class PortalShareCard : Panel
+{
+    private readonly TextBox pass = new TextBox();
+    public Label Status { get; private set; }
+    public event EventHandler PasswordChangeRequested;
+
+    public PortalShareCard(string id, string password)
+    {
+        Size = new Size(452,345); BackColor = PortalBrand.Surface; ForeColor = PortalBrand.Text;
+        Controls.Add(new Label{Text="기기 번호", Location=new Point(20,18), AutoSize=true, Font=new Font("Malgun Gothic",10), ForeColor=Color.Silver});
+        Controls.Add(new Label{Text=id.Substring(0,3)+" "+id.Substring(3,3)+" "+id.Substring(6), Location=new Point(18,44), AutoSize=true, Font=new Font("Malgun Gothic",25,FontStyle.Bold)});
+        Controls.Add(new Label{Text="접속 비밀번호", Location=new Point(20,112), AutoSize=true, Font=new Font("Malgun Gothic",10), ForeColor=Color.Silver});
+        pass.Text=password; pass.ReadOnly=true; pass.Font=new Font("Consolas",15); pass.BorderStyle=BorderStyle.FixedSingle; pass.SetBounds(22,140,240,32); Controls.Add(pass);
+        var copy=new Button{Text="복사"}; copy.SetBounds(272,139,75,34); copy.Click+=delegate { PortalBrand.CopyText(pass.Text); }; Controls.Add(copy);
+        var change=new Button{Text="변경"}; change.SetBounds(355,139,75,34); change.Click+=delegate { if (PasswordChangeRequested!=null) PasswordChangeRequested(this,EventArgs.Empty); }; Controls.Add(change);
+        PortalBrand.Theme(pass); PortalBrand.Theme(copy); PortalBrand.Theme(change);
+        Status=new Label{Location=new Point(20,298), AutoSize=true}; Controls.Add(Status);
+    }
+
+    public void SetPassword(string password) { pass.Text=password; }
+}
+
 internal static class SharingServices
 {
     public static void Change(bool start)
