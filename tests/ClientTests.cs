@@ -70,6 +70,20 @@ public class ClientTests
     }
 
     [Fact]
+    public void LanguageTranslatesWholeTextsAndPhrasesAndIsKept()
+    {
+        try
+        {
+            PortalLocale.Set("en");
+            Assert.Equal("Copy", PortalLocale.T("복사"));
+            Assert.Equal("Could not stop sharing: boom", PortalLocale.T("공유 종료 실패: boom"));
+            Assert.Equal("en", typeof(PortalLocale).GetMethod("Read", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null));
+            using (var window = new SelteBexClient()) Assert.Contains(Find<PortalShareCard>(window, c => true).Controls.Cast<Control>(), c => c.Text == "Access password");
+        }
+        finally { PortalLocale.Set("ko"); }
+    }
+
+    [Fact]
     public void InputSetupRunsWhenAskedAndIsSkippedOnceItSaysOk()
     {
         string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "SelteBex", "PrivateInputSetup");
