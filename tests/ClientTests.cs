@@ -17,7 +17,7 @@ public class ClientTests
     }
 
     // The clipboard answers only on an STA thread, as the client's Main runs.
-    internal static void Sta(Action action)
+    static void Sta(Action action)
     {
         Exception failure = null;
         var thread = new System.Threading.Thread(() => { try { action(); } catch (Exception e) { failure = e; } });

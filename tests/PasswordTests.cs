@@ -11,12 +11,11 @@ public sealed class EnrollmentServer : IDisposable
     public const string Url = "https://localhost:47444/";
     public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/bin"));
     public readonly string Devices = Path.GetTempFileName();
-    public readonly string InstallId = File.ReadAllText("/usr/share/SelteBex/Enrollment/install-id.txt").Trim();
     readonly Process server;
 
     public EnrollmentServer()
     {
-        File.WriteAllText(Devices, "{\"123456789\": {\"installId\": \"" + InstallId + "\", \"password\": \"482913\"}}");
+        File.WriteAllText(Devices, "{\"123456789\": {\"installId\": \"" + File.ReadAllText("/usr/share/SelteBex/Enrollment/install-id.txt").Trim() + "\", \"password\": \"482913\"}}");
         server = Process.Start(new ProcessStartInfo("mono", Path.Combine(Stubs, "enrollment-server.exe") + " 47444 " + Devices) { UseShellExecute = false, RedirectStandardOutput = true });
         server.StandardOutput.ReadLine();
     }

@@ -15,11 +15,11 @@ public sealed class StoreDrive : IDisposable
 {
     public readonly string Letter = "/mnt/seltebex-test-store";
 
-    public StoreDrive() { Directory.CreateDirectory(Letter); Mount("--bind " + Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName + " " + Letter); }
+    public StoreDrive() { Directory.CreateDirectory(Letter); Run("mount", "--bind " + Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName + " " + Letter); }
 
-    public void Dispose() { Mount("-l " + Letter); }
+    public void Dispose() { Run("umount", "-l " + Letter); }
 
-    static void Mount(string args) { using (var p = Process.Start(args.StartsWith("-l") ? "umount" : "mount", args)) p.WaitForExit(); }
+    static void Run(string command, string args) { using (var p = Process.Start(command, args)) p.WaitForExit(); }
 }
 
 public class RestoreTests : IClassFixture<StoreDrive>

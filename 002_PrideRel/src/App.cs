@@ -23,14 +23,14 @@ namespace PrideRel
 
         public static Dictionary<string, object> Run(string action, string store)
         {
-            var facts = Inspect();
-            var blocks = (List<string>)facts["blocks"];
             var state = File.Exists(StateFile) ? Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(StateFile)) : new Dictionary<string, object>();
             switch (action)
             {
                 case "Inspect":
-                    return new Dictionary<string, object> { { "ok", true }, { "facts", facts } };
+                    return new Dictionary<string, object> { { "ok", true }, { "facts", Inspect() } };
                 case "Install":
+                    var facts = Inspect();
+                    var blocks = (List<string>)facts["blocks"];
                     if (blocks.Count > 0) return Error(blocks[0]);
                     if (store == null || !((List<Dictionary<string, object>>)facts["stores"]).Any(s => (string)s["letter"] == store)) return Error("STORE_REQUIRED");
                     Directory.CreateDirectory(Path.Combine(Drives().First(d => Letter(d) == store).RootDirectory.FullName, "SelteBex", "Restore"));
