@@ -79,9 +79,9 @@ public class PasswordTests : IClassFixture<EnrollmentServer>
     [Fact]
     public void PendingChangeOfAReissuedDeviceIsDropped()
     {
-        Config("123456789", Device(), "https://localhost:47445/");
-        Assert.Throws<Exception>(() => PortalClientPassword.Change(folder, Device() == "555666" ? "777888" : "555666"));
-        Config("987654321", PortalClientPassword.Current(folder), EnrollmentServer.Url);
+        Config("123456789", "482913", "https://localhost:47445/");
+        Assert.Throws<Exception>(() => PortalClientPassword.Change(folder, "555666"));
+        Config("987654321", "482913", EnrollmentServer.Url);
         Assert.StartsWith("기기 등록 정보가 변경되어", Assert.Throws<Exception>(() => PortalClientPassword.Complete(folder)).Message);
         Assert.False(PortalClientPassword.HasPending(folder));
     }

@@ -143,7 +143,7 @@ class SelteBexClient : Form {
     // First run installs the agent as the SelteBexClient service. After 30 seconds without exit,
     // this stops waiting and reports the install as still in progress; the service must then
     // exist.
-    if (!Installed()) { using(var setup=Process.Start(new ProcessStartInfo(Path.Combine(folder,"SelteBex-Agent.exe"),"-fullinstall --meshServiceName=SelteBexClient --installPath=\""+Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"SelteBex","Client")+"\"") { WorkingDirectory=folder, UseShellExecute=false, CreateNoWindow=true })) if(!setup.WaitForExit(30000)) throw new Exception("설치가 진행 중입니다. 잠시 후 확인해 주세요."); if(!Installed()) throw new Exception("공유 서비스 설치에 실패했습니다."); }
+    if (!Installed()) { using(var setup=Process.Start(new ProcessStartInfo(Path.Combine(folder,"SelteBex-Agent.exe"),"-fullinstall --meshServiceName=SelteBexClient --installPath=\""+Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"SelteBex","Client")+"\"") { WorkingDirectory=folder, UseShellExecute=false, CreateNoWindow=true })){ if(!setup.WaitForExit(30000)) throw new Exception("설치가 진행 중입니다. 잠시 후 확인해 주세요."); } if(!Installed()) throw new Exception("공유 서비스 설치에 실패했습니다."); }
     // WaitForStatus throws a timeout after 15 seconds, which is shown as the error message.
     using(var s=new ServiceController("SelteBexClient")){ if(s.Status!=ServiceControllerStatus.Running){ s.Start();s.WaitForStatus(ServiceControllerStatus.Running,TimeSpan.FromSeconds(15)); } }
     GpuStart();
