@@ -19,4 +19,4 @@ cat /etc/ssl/certs/ca-certificates.crt bin/localhost.pem > bin/trust.pem
 cert-sync --quiet bin/trust.pem
 id_file=/usr/share/SelteBex/Enrollment/install-id.txt
 [ -f $id_file ] || { mkdir -p "$(dirname $id_file)"; cat /proc/sys/kernel/random/uuid > $id_file; }
-[ -f bin/devices.json ] || python3 -c 'import json,sys; c=json.load(open("../001_part/SelteBex-Client.json")); print(json.dumps({c["id"]: {"installId": open(sys.argv[1]).read().strip(), "password": c["password"]}}))' $id_file > bin/devices.json
+[ -f bin/devices.json ] || python3 -c 'import json,sys; c=json.load(open("../SelteBexClient/SelteBex-Client.json")); print(json.dumps({c["id"]: {"installId": open(sys.argv[1]).read().strip(), "password": c["password"]}}))' $id_file > bin/devices.json
