@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -254,7 +255,7 @@ internal static class PortalLocale
     /// Keys are ordered longest first so a longer catalog phrase wins over a shorter one it
     /// contains; the Hangul lookarounds stop a match inside a larger Korean word.
     /// </summary>
-    private static readonly System.Text.RegularExpressions.Regex words = new System.Text.RegularExpressions.Regex("(?<![가-힣])(?:" + String.Join("|", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.OrderByDescending(catalog.Keys, x => x.Length), System.Text.RegularExpressions.Regex.Escape))) + ")(?![가-힣])");
+    private static readonly System.Text.RegularExpressions.Regex words = new System.Text.RegularExpressions.Regex("(?<![가-힣])(?:" + String.Join("|", catalog.Keys.OrderByDescending(x => x.Length).Select(System.Text.RegularExpressions.Regex.Escape).ToArray()) + ")(?![가-힣])");
     private static readonly Dictionary<Control, string[]> source = new Dictionary<Control, string[]>();
     private static readonly HashSet<Control> attached = new HashSet<Control>();
     public static string Language { get { return current; } }
@@ -264,7 +265,7 @@ internal static class PortalLocale
         // The program folder is checked before the shared data folder. An unreadable file or an
         // unknown code falls through to Korean.
         foreach (var folder in new string[] {AppDomain.CurrentDomain.BaseDirectory,Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),"SelteBex")})
-            try { string value=File.ReadAllText(Path.Combine(folder,"seltebex-language.txt")).Trim('\uFEFF',' ','\r','\n'); if (System.Linq.Enumerable.Contains(Codes,value)) return value; } catch {}
+            try { string value=File.ReadAllText(Path.Combine(folder,"seltebex-language.txt")).Trim('\uFEFF',' ','\r','\n'); if (Codes.Contains(value)) return value; } catch {}
         return "ko";
     }
 
@@ -280,8 +281,8 @@ internal static class PortalLocale
                     // Each row needs exactly four Base64 cells: Korean key, Chinese, Vietnamese,
                     // English. Other rows are skipped. A duplicate key keeps the last row.
                     string[] cells=row.Split('\t'); if (cells.Length!=4) continue;
-                    string[] text=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(cells,x => Encoding.UTF8.GetString(Convert.FromBase64String(x))));
-                    data[text[0]]=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Skip(text,1));
+                    string[] text=cells.Select(x => Encoding.UTF8.GetString(Convert.FromBase64String(x))).ToArray();
+                    data[text[0]]=text.Skip(1).ToArray();
                 }
         }
         return data;
@@ -301,14 +302,14 @@ internal static class PortalLocale
     }
     public static void Set(string code)
     {
-        if (!System.Linq.Enumerable.Contains(Codes,code)) return;
+        if (!Codes.Contains(code)) return;
         current=code;
         // The choice only goes to the program folder. A write failure is ignored, and the language
         // still changes for this session.
         try { File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"seltebex-language.txt"),code,Encoding.UTF8); } catch {}
         // The array copy is needed because Translate can attach controls while the set is being
         // walked.
-        foreach (Control control in System.Linq.Enumerable.ToArray(attached)) if (!control.IsDisposed) Translate(control);
+        foreach (Control control in attached.ToArray()) if (!control.IsDisposed) Translate(control);
     }
     private static void Translate(Control c)
     {
@@ -341,7 +342,7 @@ internal static class PortalLocale
         int done=form.ClientSize.Height;
         // The bounds are saved before the resize and restored after it. Anchored controls would
         // otherwise move or stretch when the form grows by 42 pixels.
-        var positions=System.Linq.Enumerable.ToDictionary(System.Linq.Enumerable.Cast<Control>(form.Controls), c => c, c => c.Bounds);
+        var positions=form.Controls.Cast<Control>().ToDictionary(c => c, c => c.Bounds);
         form.ClientSize=new Size(form.ClientSize.Width,done+42);
         foreach(KeyValuePair<Control,Rectangle> old in positions) old.Key.Bounds=old.Value;
         // The left edge is at least 120 so the combo box does not cover the "Language" label on a
