@@ -339,21 +339,21 @@ internal static class PortalLocale
     }
     public static void Picker(Form form)
     {
-        int done=form.ClientSize.Height;
+        int height=form.ClientSize.Height;
         // The bounds are saved before the resize and restored after it. Anchored controls would
         // otherwise move or stretch when the form grows by 42 pixels.
         var positions=form.Controls.Cast<Control>().ToDictionary(c => c, c => c.Bounds);
-        form.ClientSize=new Size(form.ClientSize.Width,done+42);
+        form.ClientSize=new Size(form.ClientSize.Width,height+42);
         foreach(KeyValuePair<Control,Rectangle> old in positions) old.Key.Bounds=old.Value;
         // The left edge is at least 120 so the combo box does not cover the "Language" label on a
         // narrow form.
-        ComboBox choice=new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList,Width=150,Left=Math.Max(120,form.ClientSize.Width-175),Top=done+7,Anchor=AnchorStyles.Bottom|AnchorStyles.Right};
+        ComboBox choice=new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList,Width=150,Left=Math.Max(120,form.ClientSize.Width-175),Top=height+7,Anchor=AnchorStyles.Bottom|AnchorStyles.Right};
         choice.Items.AddRange(new object[] {"한국어","简体中文","Tiếng Việt","English"});
         choice.SelectedIndex=Array.IndexOf(Codes,current);
         // Items are listed in the same order as Codes, so the selected index maps straight to a
         // code.
         choice.SelectedIndexChanged += (s, e) => Set(Codes[choice.SelectedIndex]);
-        form.Controls.Add(new Label{Text="Language",AutoSize=true,Left=25,Top=done+10,Anchor=AnchorStyles.Bottom|AnchorStyles.Left});
+        form.Controls.Add(new Label{Text="Language",AutoSize=true,Left=25,Top=height+10,Anchor=AnchorStyles.Bottom|AnchorStyles.Left});
         form.Controls.Add(choice);
     }
     public static string WebScript()
