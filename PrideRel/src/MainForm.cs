@@ -89,7 +89,7 @@ namespace PrideRel
                     // The drive list is rebuilt on every Inspect, so a drive removed since the
                     // last run disappears; on an empty list store.SelectedItem is null for the
                     // next action.
-                    store.Items.Clear(); foreach (object item in ((System.Collections.IEnumerable)facts["stores"]).Cast<object>()) store.Items.Add(Convert.ToString(((Dictionary<string, object>)item)["letter"]));
+                    store.Items.Clear(); foreach (object item in (System.Collections.IEnumerable)facts["stores"]) store.Items.Add(Convert.ToString(((Dictionary<string, object>)item)["letter"]));
                     if (store.Items.Count > 0) { store.SelectedIndex = 0; details.Text += Environment.NewLine + T("autoStore") + " " + store.SelectedItem + ":"; }
                     if (facts.ContainsKey("layout") && facts["layout"] is Dictionary<string, object>) { var layout=(Dictionary<string, object>)facts["layout"]; details.Text += Environment.NewLine + T("layout") + " " + layout["style"] + " / " + layout["firmware"]; }
                 }
@@ -105,7 +105,7 @@ namespace PrideRel
             rendering = true; Directory.CreateDirectory(dir); ShowInTaskbar = false; Opacity=0;
             // DoEvents lets the changed labels repaint before DrawToBitmap copies the form; each
             // file is named after its language code, such as en.png.
-            Show(); foreach (int i in Enumerable.Range(0, 4)) { language.SelectedIndex = i; status.Text = T("blocked"); details.Text = T("LEGACY_FILTER_PRESENT") + Environment.NewLine + T("INTERNAL_STORE_SPACE_REQUIRED"); System.Windows.Forms.Application.DoEvents(); using (var copy=new Bitmap(Width,Height)) { DrawToBitmap(copy,new Rectangle(0,0,Width,Height)); copy.Save(Path.Combine(dir,languages[i]+".png")); } }
+            Show(); foreach (int i in Enumerable.Range(0, languages.Length)) { language.SelectedIndex = i; status.Text = T("blocked"); details.Text = T("LEGACY_FILTER_PRESENT") + Environment.NewLine + T("INTERNAL_STORE_SPACE_REQUIRED"); System.Windows.Forms.Application.DoEvents(); using (var copy=new Bitmap(Width,Height)) { DrawToBitmap(copy,new Rectangle(0,0,Width,Height)); copy.Save(Path.Combine(dir,languages[i]+".png")); } }
             Hide();
         }
         string TranslateItem(object x) { return T(System.Convert.ToString(x)); }

@@ -280,7 +280,7 @@ internal static class PortalLocale
                 {
                     // Each row needs exactly four Base64 cells: Korean key, Chinese, Vietnamese,
                     // English. Other rows are skipped. A duplicate key keeps the last row.
-                    string[] cells=row.Split('\t'); if (cells.Length!=4) continue;
+                    string[] cells=row.Split('\t'); if (cells.Length!=Codes.Length) continue;
                     string[] text=cells.Select(x => Encoding.UTF8.GetString(Convert.FromBase64String(x))).ToArray();
                     data[text[0]]=text.Skip(1).ToArray();
                 }
