@@ -1,6 +1,6 @@
 // Stand-in for the enrollment server's password endpoint, for running the client on this
 // machine: HTTPS (TLS 1.2) on localhost, devices kept in a JSON file (id -> installId, password).
-// Usage: enrollment-server.exe PORT DEVICES.json [CERT.pfx]
+// Usage: enrollment-server.exe PORT DEVICES.json (with localhost.pfx beside it)
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -21,7 +21,7 @@ static class EnrollmentServer
     static void Main(string[] args)
     {
         string devices = args[1];
-        var certificate = new X509Certificate2(args.Length > 2 ? args[2] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "localhost.pfx"), "");
+        var certificate = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "localhost.pfx"), "");
         var listener = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
         listener.Start();
         Console.WriteLine("listening on https://localhost:" + args[0] + "/");
